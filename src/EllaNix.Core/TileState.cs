@@ -1,0 +1,3 @@
+namespace EllaNix.Core;
+
+public enum TileState { NotInstalled, Installed, UpdateAvailable }
