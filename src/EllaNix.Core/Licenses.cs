@@ -9,8 +9,8 @@ public enum Activation { Refused, AllAccess, App }
 public static class Licenses
 {
     /// <summary>An app's own licence file, beside the shared one in roaming AppData.</summary>
-    public static string OwnPath(CatalogApp app) => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evnevia", app.Id, "license.dat");
+    public static string OwnPath(CatalogApp app) =>
+        Path.Combine(Path.GetDirectoryName(SharedLicense.DefaultPath)!, app.Id, "license.dat");
 
     // Verify wants the key upper-case and whole; a pasted key may be lower-case or broken over lines.
     private static string Normalize(string key) =>
