@@ -8,12 +8,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using EllaNix.Core;
-using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Cursors = System.Windows.Input.Cursors;
-using Matrix = System.Windows.Media.Matrix;
-using Size = System.Windows.Size;
 using Visibility = System.Windows.Visibility;
 
 namespace EllaNix;
