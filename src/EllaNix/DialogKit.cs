@@ -15,7 +15,7 @@ internal static class DialogKit
     internal static readonly Color Accent = Color.FromRgb(109, 40, 217);
 
     /// <summary>Points a property at a theme resource, so it follows a theme switch.</summary>
-    internal static T Themed<T>(T el, System.Windows.DependencyProperty dp, string key)
+    internal static T Themed<T>(T el, DependencyProperty dp, string key)
         where T : FrameworkElement
     {
         // A resource reference is looked up again whenever the dictionaries change, unlike a
@@ -40,7 +40,7 @@ internal static class DialogKit
         };
         // A fixed colour gets white text and ignores the theme. Without one, all three colours
         // come from the theme.
-        if (color is { } c)
+        if (color is not null)
             b.Foreground = Brushes.White;
         else
             Themed(b, Control.ForegroundProperty, "ThemePrimaryFg");
